@@ -44,14 +44,14 @@ public sealed class Actualizador
     readonly AlmacenEstado _almacen;
     readonly Descargador _descargador;
 
-    public Actualizador(HttpClient http, Uri manifiesto, Rutas rutas, IRegistro registro, OpcionesDescarga? opciones = null)
+    public Actualizador(HttpClient http, Uri manifiesto, Rutas rutas, IRegistro registro)
     {
         _http = http;
         _manifiesto = manifiesto;
         _rutas = rutas;
         _registro = registro;
         _almacen = new AlmacenEstado(rutas.Estado, registro);
-        _descargador = new Descargador(http, rutas, registro, opciones);
+        _descargador = new Descargador(http, rutas, registro);
     }
 
     /// <summary>

@@ -7,9 +7,11 @@ namespace Pelnobex.Actualizador;
 /// </summary>
 public sealed class Rutas
 {
+    readonly string _raiz;
+
     public Rutas(string raiz)
     {
-        Raiz = raiz;
+        _raiz = raiz;
     }
 
     /// <summary>
@@ -18,16 +20,14 @@ public sealed class Rutas
     public static Rutas PorDefecto()
         => new Rutas(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Pelnobex"));
 
-    public string Raiz { get; }
-
     /// <summary>Donde queda instalado el cliente del juego.</summary>
-    public string Cliente => Path.Combine(Raiz, "cliente");
+    public string Cliente => Path.Combine(_raiz, "cliente");
 
-    public string Preparacion => Path.Combine(Raiz, "preparacion");
+    public string Preparacion => Path.Combine(_raiz, "preparacion");
 
-    public string Registros => Path.Combine(Raiz, "registros");
+    public string Registros => Path.Combine(_raiz, "registros");
 
-    public string Estado => Path.Combine(Raiz, "estado.json");
+    public string Estado => Path.Combine(_raiz, "estado.json");
 
     /// <summary>
     /// El temporal de preparacion de un archivo, nombrado por su huella.
