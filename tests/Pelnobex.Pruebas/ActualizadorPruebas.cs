@@ -37,9 +37,9 @@ public sealed class ActualizadorPruebas : IDisposable
 
     string EnCliente(string ruta) => Path.Combine(_rutas.Cliente, ruta);
 
-    async Task Poner(bool modoReparar = false)
+    async Task Poner()
     {
-        var plan = await _actualizador.Comprobar(modoReparar, default);
+        var plan = await _actualizador.Comprobar(false, default);
         await _actualizador.Aplicar(plan, null, default);
     }
 
