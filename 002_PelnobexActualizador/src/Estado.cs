@@ -18,6 +18,7 @@ public sealed class Estado
     public int VersionAplicada { get; set; }
 
     [JsonPropertyName("huellas")]
+    [JsonObjectCreationHandling(JsonObjectCreationHandling.Populate)]
     public Dictionary<string, HuellaGuardada> Huellas { get; set; }
         = new Dictionary<string, HuellaGuardada>(StringComparer.OrdinalIgnoreCase);
 

@@ -63,6 +63,17 @@ public sealed class ActualizadorPruebas : IDisposable
     }
 
     [Fact]
+    public async Task LoAnotadoSeBuscaSinDistinguirMayusculasTrasReleerElEstado()
+    {
+        Publicar(1, false, ("datos/mapa.txt", "el mapa"));
+        await Poner();
+
+        Estado estado = new AlmacenEstado(_rutas.Estado, RegistroNulo.Instancia).Cargar();
+
+        Assert.NotNull(estado.Buscar("Datos/Mapa.txt"));
+    }
+
+    [Fact]
     public async Task UnCambioQueConservaLargoYFechaSoloLoVeElModoReparar()
     {
         Publicar(1, false, ("cliente.cmd", "@echo juego"));
