@@ -46,12 +46,12 @@ public partial class MainWindow : Window
         // News loads without being awaited so a slow or failing news request never delays the
         // update check.
         _ = CargarNovedades();
-        await Poner();
+        await PonerAlDia();
     }
 
     // ------------------------------------------------------ actualización
 
-    private async Task Poner(bool modoReparar = false)
+    private async Task PonerAlDia(bool modoReparar = false)
     {
         // Both buttons stay disabled while a cycle runs so Play and Repair can't start a second
         // one concurrently.
@@ -227,7 +227,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private async void Reparar_Click(object sender, RoutedEventArgs e) => await Poner(modoReparar: true);
+    private async void Reparar_Click(object sender, RoutedEventArgs e) => await PonerAlDia(modoReparar: true);
 
     private void Minimizar_Click(object sender, RoutedEventArgs e)
     {

@@ -37,7 +37,7 @@ public sealed class ActualizadorPruebas : IDisposable
 
     string EnCliente(string ruta) => Path.Combine(_rutas.Cliente, ruta);
 
-    async Task Poner()
+    async Task PonerAlDia()
     {
         var plan = await _actualizador.Comprobar(false, default);
         await _actualizador.Aplicar(plan, null, default);
@@ -66,7 +66,7 @@ public sealed class ActualizadorPruebas : IDisposable
     public async Task LoAnotadoSeBuscaSinDistinguirMayusculasTrasReleerElEstado()
     {
         Publicar(1, false, ("datos/mapa.txt", "el mapa"));
-        await Poner();
+        await PonerAlDia();
 
         Estado estado = new AlmacenEstado(_rutas.Estado, RegistroNulo.Instancia).Cargar();
 
@@ -77,7 +77,7 @@ public sealed class ActualizadorPruebas : IDisposable
     public async Task UnCambioQueConservaLargoYFechaSoloLoVeElModoReparar()
     {
         Publicar(1, false, ("cliente.cmd", "@echo juego"));
-        await Poner();
+        await PonerAlDia();
         string exe = EnCliente("cliente.cmd");
         DateTime escritura = File.GetLastWriteTimeUtc(exe);
         File.WriteAllText(exe, "@echo fuego");
@@ -97,7 +97,7 @@ public sealed class ActualizadorPruebas : IDisposable
     public async Task UnArchivoQueSaleDelManifiestoSeBorraSoloConBorrarSobrantes(bool borrarSobrantes)
     {
         Publicar(1, borrarSobrantes, ("cliente.cmd", "@echo juego"), ("viejo.txt", "ya no va"));
-        await Poner();
+        await PonerAlDia();
         Publicar(2, borrarSobrantes, ("cliente.cmd", "@echo juego"));
 
         var plan = await _actualizador.Comprobar(false, default);
