@@ -98,8 +98,7 @@ public partial class App : Application
 
     private void Avisar(Exception e)
     {
-        var nota = e.Message;
-        var texto = "El launcher se encontro con un problema:\n\n" + nota +
+        var texto = "El launcher se encontro con un problema:\n\n" + e.Message +
                     "\n\nEl detalle quedo en la carpeta de registros.";
         MessageBox.Show(texto, "Pelnobex", MessageBoxButton.OK, MessageBoxImage.Warning);
     }
